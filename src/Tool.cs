@@ -125,7 +125,7 @@ namespace Torvoza.Kingshop.NewDal {
 
 
 
-                    string sNoGoodsNo = DatabaseService.NewTempTableName();
+                    string sNoGoodsNo = NewTempTableName();
                     sql.Length = 0;
                     sql.AppendLine("SELECT A.RetailOrderID, A.Goods_No, A.ColorID,A.Long,A.Size,A.Quantity");
                     sql.AppendLine("INTO " + sNoGoodsNo);
@@ -139,7 +139,7 @@ namespace Torvoza.Kingshop.NewDal {
                     }
 
                     //3.1 CONVERT COL TO ROW
-                    var sDataTableName = DatabaseService.NewTempTableName();
+                    var sDataTableName = NewTempTableName();
                     sDataTableName = SizeColToRow(db, conn, trans, sNoGoodsNo, "Quantity", intSizeCount, strSizeListPre);
 
 
@@ -226,7 +226,7 @@ namespace Torvoza.Kingshop.NewDal {
             var sql = new StringBuilder();
             DbCommand cmd;
             string sTableName = "";
-            string sTmpDataTable = DatabaseService.NewTempTableName();  //临时表
+            string sTmpDataTable = NewTempTableName();  //临时表
 
             sql.Length = 0;
             sql.AppendLine("SELECT TOP 0 B.RetailOrderID, B.Goods_No, B.ColorID, B.Long ");
