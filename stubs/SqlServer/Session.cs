@@ -80,8 +80,8 @@ namespace SqlServer {
             }
         }
 
-        /// <summary>新建数据库文件，执行 schema（按 GO 分批）</summary>
-        public static void Create(string file, string schemaFile) {
+        /// <summary>新建数据库文件，依次执行 schema 等 SQL 文件（按 GO 分批）</summary>
+        public static void Create(string file, string[] sqlFiles) {
             foreach (string f in new[] { file, file + "-wal", file + "-shm" })
                 File.Delete(f);
             dbFile = file;
@@ -93,7 +93,7 @@ namespace SqlServer {
                 s.Raw("CREATE VIEW sysobjects AS SELECT rowid AS id, name COLLATE NOCASE AS name, CASE type WHEN 'view' THEN 'V' ELSE 'U' END AS type FROM sqlite_master WHERE type IN ('table', 'view')"
                     + " UNION ALL SELECT 1000000 + rowid, name, type FROM tsql_modules");
                 s.Raw("CREATE VIEW syscolumns AS SELECT m.rowid AS id, p.name COLLATE NOCASE AS name FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table', 'view')");
-                foreach (string batch in Regex.Split(File.ReadAllText(schemaFile), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+                foreach (string batch in sqlFiles.SelectMany(f => Regex.Split(File.ReadAllText(f), @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase)))
                     s.Run(batch, new Dictionary<string, object>(), new List<Result>());
             }
         }
@@ -373,6 +373,11 @@ namespace SqlServer {
                 output.Add(new Result { Count = r.Rows.Count });
             }
             else {
+                //未取别名的列名照 SQL 中的写法
+                for (int i = 0; i < items.Count && items.Count == r.Names.Length; i++) {
+                    if (items[i].Count == 1 || (items[i].Count == 3 && items[i][1] == "."))
+                        r.Names[i] = items[i].Last().Trim('[', ']');
+                }
                 if (fmtOnly)
                     r.Rows.Clear();
                 output.Add(r);

@@ -1,6 +1,6 @@
 // 替身：SQL Server 的小型可用替代（本机没有 SQL Server）。在回环地址上讲 TDS 7.4（不加密），
 // 供 Mono 的 System.Data.SqlClient 连接：预登录、登录、SQL 批、RPC、事务请求、批量导入；SQL 由 Session 在 SQLite 上执行。
-// 用法：mono SqlServer.exe [端口 1433] [数据库文件 retail.db] [schema.sql]
+// 用法：mono SqlServer.exe [端口 1433] [数据库文件 retail.db] [schema.sql [其他 SQL 文件...]]
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -17,13 +17,13 @@ namespace SqlServer {
     public static class Program {
         public static void Main(string[] args) {
             int port = args.Length > 0 ? int.Parse(args[0]) : 1433;
-            Start(port, args.Length > 1 ? args[1] : "retail.db", args.Length > 2 ? args[2] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql"));
+            Start(port, args.Length > 1 ? args[1] : "retail.db", args.Length > 2 ? args.Skip(2).ToArray() : new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "schema.sql") });
             Console.WriteLine("SQL Server 替身：127.0.0.1," + port);
             Thread.Sleep(Timeout.Infinite);
         }
 
-        public static void Start(int port, string dbFile, string schemaFile) {
-            Session.Create(dbFile, schemaFile);
+        public static void Start(int port, string dbFile, params string[] sqlFiles) {
+            Session.Create(dbFile, sqlFiles);
             var listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             new Thread(() => {
