@@ -895,7 +895,7 @@ namespace Torvoza.Kingshop.NewDal {
                 }
                 joinnames[i] = joinnames[i].ToUpper();
             }
-            sWhere = sWhere.Trim(',').Replace(",", " AND ");
+            sWhere = sWhere.Trim(',').Replace(", ", " AND ");
 
             var sColumns = "";
             if(!string.IsNullOrEmpty(notUpdateField))

@@ -50,7 +50,8 @@ namespace SqlServer {
                 return new Column { Type = 0x6A, Length = 17, Scale = (byte)(m.Success ? int.Parse(m.Groups[1].Value) : t.Contains("MONEY") ? 4 : 0) };
             if (t.Contains("FLOA") || t.Contains("REAL") || t.Contains("DOUB")) return new Column { Type = 0x6D, Length = 8 };
             if (t.Contains("INT")) return new Column { Type = 0x26, Length = t.Contains("BIGINT") ? 8 : 4 };
-            return new Column { Type = 0xE7, Length = 8000 };
+            Match n = Regex.Match(t, @"CHAR\((\d+)\)");
+            return new Column { Type = 0xE7, Length = n.Success ? Math.Min(int.Parse(n.Groups[1].Value) * 2, 8000) : 8000 };
         }
     }
 
