@@ -347,6 +347,7 @@ namespace SqlServer {
                 if (assign || (a.Count > 2 && a[1] == "=" && !a[0].StartsWith("@")))
                     a = assign ? a.Skip(2).ToList() : a.Skip(2).Concat(new[] { "AS", a[0] }).ToList();
                 hints[i] = TypeHint(a);
+                items[i] = assign ? items[i] : a;
                 o.AddRange(a);
                 o.Add(",");
             }
@@ -373,10 +374,13 @@ namespace SqlServer {
                 output.Add(new Result { Count = r.Rows.Count });
             }
             else {
-                //未取别名的列名照 SQL 中的写法
+                //未取别名的列：列名照 SQL 中的写法，表达式无列名
                 for (int i = 0; i < items.Count && items.Count == r.Names.Length; i++) {
-                    if (items[i].Count == 1 || (items[i].Count == 3 && items[i][1] == "."))
-                        r.Names[i] = items[i].Last().Trim('[', ']');
+                    List<string> a = items[i];
+                    string last = a.Last(), prev = a.Count > 1 ? a[a.Count - 2] : "";
+                    bool alias = prev.ToUpperInvariant() == "AS" || (Regex.IsMatch(last, @"^(\[.*\]|[^\W\d]\w*)$") && U(last) != "END" && (prev == ")" || Regex.IsMatch(prev, @"^(\[.*\]|\w+)$")));
+                    if (!alias && last != "*")
+                        r.Names[i] = a.Count == 1 || (a.Count == 3 && prev == ".") ? last.Trim('[', ']') : "";
                 }
                 if (fmtOnly)
                     r.Rows.Clear();
@@ -621,8 +625,7 @@ namespace SqlServer {
                             res.Rows.Add(row);
                         }
                         for (int i = 0; i < r.FieldCount; i++) {
-                            string name = r.GetName(i);
-                            res.Names[i] = Regex.IsMatch(name, @"^[^\W\d]\w*$") ? name : "";
+                            res.Names[i] = r.GetName(i);
                             object v = res.Rows.Select(x => x[i]).FirstOrDefault(x => !(x is DBNull));
                             res.Types[i] = (hints.Length == r.FieldCount ? hints[i] : null) ?? (r.GetDataTypeName(i) != "" ? r.GetDataTypeName(i)
                                 : v is long ? (res.Rows.All(x => x[i] is DBNull || Math.Abs(Convert.ToInt64(x[i])) <= int.MaxValue) ? "int" : "bigint")

@@ -187,7 +187,7 @@ namespace SqlServer {
                     Done(w, rpc ? 0xFF : 0xFD, 0x11, 0, res.Count);
             }
             if (error != null) {
-                string msg = Environment.GetEnvironmentVariable("TDSDEBUG") != null ? error.ToString() : error.Message;
+                string msg = error.Message;
                 long start = w.BaseStream.Position;
                 w.Write((byte)0xAA);
                 w.Write((ushort)0);
