@@ -105,6 +105,7 @@ namespace Tool.Tests {
             }
             var ex = Assert.Throws<SqlException>(() => T.GetTableBySql("SELECT * FROM NoSuchTable"));
             Assert.Contains("NoSuchTable", ex.Message);
+            Assert.Contains("Kingshop.NewDal.Tool(GetTableBySql)", ToolTests.LogText());
             Assert.Throws<SqlException>(() => T.GetScalar("SELECT Nope FROM " + a));
         }
     }
