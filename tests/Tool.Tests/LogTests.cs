@@ -33,9 +33,9 @@ namespace Tool.Tests {
                     cmd.Transaction = trans;
                     Assert.Equal(1, T.ExecuteNonQueryForLog(cmd));
                 }
-                //另一连接的更新等 conn 的事务十二秒后提交
+                //另一连接的更新等 conn 的事务十四秒后提交
                 Task commit = Task.Run(() => {
-                    Thread.Sleep(12000);
+                    Thread.Sleep(14000);
                     trans.Commit();
                 });
                 using (DbCommand cmd = db.GetSqlStringCommand("UPDATE " + table + " SET Qty = Qty + 1")) {
