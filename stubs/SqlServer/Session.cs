@@ -425,8 +425,8 @@ namespace SqlServer {
         private void Call(string name, List<Tuple<string, object, string>> args, Dictionary<string, object> vars, List<Result> output) {
             if (name.Equals("sp_tablecollations_100", StringComparison.OrdinalIgnoreCase)) {
                 //批量导入时 SqlBulkCopy 查询目标表各列的排序规则
-                string table = Regex.Replace(args[0].Item2.ToString(), @"^.*\.", "");
-                Result cols = Query("SELECT cid + 1, name, NULL, NULL FROM pragma_table_info(" + "'" + table.Trim('[', ']').Replace("'", "''") + "')", vars, new string[4]);
+                string table = Regex.Replace(args[0].Item2.ToString(), @"^.*\.", "").Trim('[', ']');
+                Result cols = Query("SELECT cid + 1, name, NULL, NULL FROM pragma_table_info(@table)", new Dictionary<string, object> { { "@table", table } }, new string[4]);
                 cols.Names = new[] { "colid", "name", "tds_collation_100", "collation_name" };
                 cols.Types = new[] { "int", "nvarchar", "nvarchar", "nvarchar" };
                 output.Add(cols);
@@ -454,9 +454,9 @@ namespace SqlServer {
             int at = TopIndex(t, i, "AS", "RETURNS");
             var ps = Args(t, i, at).Select(p => p.SkipWhile(x => x == "(").ToList()).Where(p => p.Count > 0 && p[0].StartsWith("@"))
                 .Select(p => p[0].ToLowerInvariant() + (p.Any(x => U(x) == "OUT" || U(x) == "OUTPUT") ? "*" : ""));
-            at = TopIndex(t, i, "AS");
+            int body = TopIndex(t, i, "AS") + 1;
             Exec("INSERT INTO tsql_modules VALUES (@name, @type, @params, @body)", new Dictionary<string, object> {
-                { "@name", name }, { "@type", type }, { "@params", string.Join(",", ps) }, { "@body", string.Join(" ", t.Skip(at + 1)) } });
+                { "@name", name }, { "@type", type }, { "@params", string.Join(",", ps) }, { "@body", string.Join(" ", t.Skip(body)) } });
         }
 
         private void InputBuffer(int spid, List<Result> output) {
