@@ -924,6 +924,8 @@ namespace Torvoza.Kingshop.NewDal {
             sb.AppendLine(sColumns);
             sb.AppendLine("FROM " + tableName + " A JOIN " + stmpName + " B ON " );
             sb.AppendLine(sWhere);
+            if (string.IsNullOrEmpty(tmpName))
+                sb.AppendLine("DROP TABLE " + stmpName); //本方法建的临时表用后删除
 
             using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString())) {
                 cmd.Connection = conn;
