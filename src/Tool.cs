@@ -125,10 +125,10 @@ namespace Torvoza.Kingshop.NewDal {
 
 
 
-                    string sNoGoodsNo = NewTempTableName();
+                    string sOrderGoodsTable = NewTempTableName();
                     sql.Length = 0;
                     sql.AppendLine("SELECT A.RetailOrderID, A.Goods_No, A.ColorID,A.Long,A.Size,A.Quantity");
-                    sql.AppendLine("INTO " + sNoGoodsNo);
+                    sql.AppendLine("INTO " + sOrderGoodsTable);
                     sql.AppendLine("FROM KS2_RetailOrderGoods A");
                     sql.AppendLine(" WHERE A.RetailOrderID = @RetailOrderID");
                     using (cmd = db.GetSqlStringCommand(sql.ToString())) {
@@ -139,8 +139,7 @@ namespace Torvoza.Kingshop.NewDal {
                     }
 
                     //3.1 CONVERT COL TO ROW
-                    var sDataTableName = NewTempTableName();
-                    sDataTableName = SizeColToRow(db, conn, trans, sNoGoodsNo, "Quantity", intSizeCount, strSizeListPre);
+                    var sDataTableName = SizeColToRow(db, conn, trans, sOrderGoodsTable, "Quantity", intSizeCount, strSizeListPre);
 
 
                     //3.2 写入配货明细
