@@ -224,7 +224,7 @@ namespace Torvoza.Kingshop.NewDal {
         private string SizeColToRow(Database db, DbConnection conn, DbTransaction tran, string sizeDataTable, string quantityFieldName, int sizeCount, string sizeAliasList) {
             var sql = new StringBuilder();
             DbCommand cmd;
-            string sTableName = "";
+            string sSizeField = "";
             string sTmpDataTable = NewTempTableName();  //临时表
 
             sql.Length = 0;
@@ -240,14 +240,14 @@ namespace Torvoza.Kingshop.NewDal {
             }
 
             for (int i = 1; i <= sizeCount; i++) {
-                sTableName = "S" + i.ToString();
+                sSizeField = "S" + i.ToString();
                 sql.Length = 0;
-                sql.AppendLine("INSERT INTO [" + sTmpDataTable + "] (RetailOrderID,Goods_No, ColorID, Long, [" + sTableName + "])");
+                sql.AppendLine("INSERT INTO [" + sTmpDataTable + "] (RetailOrderID,Goods_No, ColorID, Long, [" + sSizeField + "])");
                 sql.AppendLine(" SELECT DISTINCT A.RetailOrderID, A.Goods_No, A.ColorID, A.Long, A.[" + quantityFieldName + "]");
                 sql.AppendLine(" FROM [" + sizeDataTable + "] A INNER JOIN vGoodsSize B ON A.Goods_No = B.Goods_No AND A.Size = B.Size");
                 sql.AppendLine(" WHERE B.FieldName = @SizeField");
                 using (cmd = db.GetSqlStringCommand(sql.ToString())) {
-                    db.AddInParameter(cmd, "SizeField", DbType.AnsiString, sTableName);
+                    db.AddInParameter(cmd, "SizeField", DbType.AnsiString, sSizeField);
                     cmd.Connection = conn;
                     cmd.Transaction = tran;
                     cmd.ExecuteNonQuery();
