@@ -556,9 +556,9 @@ namespace Torvoza.Kingshop.NewDal {
             GetOutTimeDelegate m = GetOutTimeSql;
             m.BeginInvoke(f, null, null);
             try {
-                int flag = cmd.ExecuteNonQuery();
+                int result = cmd.ExecuteNonQuery();
                 f.flag = 1;
-                return flag;
+                return result;
             }
             finally {
                 f.flag = 1;
@@ -569,9 +569,9 @@ namespace Torvoza.Kingshop.NewDal {
             GetOutTimeDelegate m = GetOutTimeSql;
             m.BeginInvoke(f, null, null);
             try {
-                object flag = cmd.ExecuteScalar();
+                object result = cmd.ExecuteScalar();
                 f.flag = 1;
-                return flag;
+                return result;
             }
             finally {
                 f.flag = 1;
@@ -583,9 +583,9 @@ namespace Torvoza.Kingshop.NewDal {
             GetOutTimeDelegate m = GetOutTimeSql;
             m.BeginInvoke(f, null, null);
             try {
-                DataSet flag = trans == null ? db.ExecuteDataSet(cmd) : db.ExecuteDataSet(cmd, trans);
+                DataSet result = trans == null ? db.ExecuteDataSet(cmd) : db.ExecuteDataSet(cmd, trans);
                 f.flag = 1;
-                return flag;
+                return result;
             }
             finally {
                 f.flag = 1;
@@ -605,10 +605,8 @@ namespace Torvoza.Kingshop.NewDal {
                 outTimeLimit--;
             }
             var db = DatabaseService.NewDatabase();
-            var sql = new StringBuilder();
             try {
                 StringBuilder sb = new StringBuilder();
-                sb.Clear();
                 sb.AppendLine("SELECT s.loginame");
 
                 sb.AppendLine(",[Individual Query] = SUBSTRING (qr.text,qs.statement_start_offset/2,");
@@ -646,16 +644,16 @@ namespace Torvoza.Kingshop.NewDal {
                         }
                         //查询阻塞者
                         foreach (DataRow r in dt.Rows) {
-                            int bockSession = ConvertService.ConvertToInt(r["blocking_session_id"]);
-                            if (bockSession <= 0)
+                            int blockSession = ConvertService.ConvertToInt(r["blocking_session_id"]);
+                            if (blockSession <= 0)
                                 continue;
                             sb.Clear();
-                            sb.AppendLine("dbcc inputbuffer(" + bockSession + ")");
+                            sb.AppendLine("dbcc inputbuffer(" + blockSession + ")");
                             using (DbCommand cmd2 = db.GetSqlStringCommand(sb.ToString())) {
                                 try {
                                     DataTable dt2 = db.ExecuteDataSet(cmd2).Tables[0];
                                     foreach (DataRow r2 in dt2.Rows) {
-                                        s.AppendLine(bockSession + ": " + r2["EventInfo"]);
+                                        s.AppendLine(blockSession + ": " + r2["EventInfo"]);
                                     }
                                 }
                                 catch (Exception ex) {
