@@ -789,9 +789,9 @@ namespace Torvoza.Kingshop.NewDal {
                 var db = DatabaseService.NewDatabase();
                 using (DbConnection conn = db.CreateConnection()) {
                     conn.Open();
-                    string strTempTable = tablePre + System.Guid.NewGuid().ToString().Replace("-", "");
+                    string strEntityTable = tablePre + System.Guid.NewGuid().ToString().Replace("-", "");
                     DataTable dt2 = dt.Copy();
-                    dt2.TableName = strTempTable;
+                    dt2.TableName = strEntityTable;
                     StringBuilder sb = new StringBuilder();
                     sb.Append("SELECT ");
                     for (int i = 0; i < dt.Columns.Count; i++) {
@@ -806,7 +806,7 @@ namespace Torvoza.Kingshop.NewDal {
                         }
                     }
                     sb.AppendLine();
-                    sb.AppendFormat(" INTO [{0}]", strTempTable);
+                    sb.AppendFormat(" INTO [{0}]", strEntityTable);
                     sb.AppendLine(" WHERE 1 = 2");
                     try {
                         using (DbCommand cmd = db.GetSqlStringCommand(sb.ToString())) {
@@ -824,11 +824,11 @@ namespace Torvoza.Kingshop.NewDal {
                                 cmd.ExecuteNonQuery();
                             }
                             SqlBulkCopyToTable(conn2, null, dt2);
-                            return strTempTable;
+                            return strEntityTable;
                         }
                     }
                     SqlBulkCopyToTable(conn, null, dt2);
-                    return strTempTable;
+                    return strEntityTable;
                 }
             }
             catch (Exception ex) {
@@ -1004,8 +1004,7 @@ namespace Torvoza.Kingshop.NewDal {
                         db.AddInParameter(cmd, p.Key, DbType.AnsiString, p.Value);
                     }
                 }
-                object res = db.ExecuteScalar(cmd);
-                return res;
+                return db.ExecuteScalar(cmd);
             }
             catch (Exception ex) {
                 Log.Instance.SaveLog("Kingshop.NewDal.Tool(GetScalar)", ex, sql);
